@@ -40,7 +40,7 @@ namespace Meltalio.Bootstrap
             {
                 say("Checking for the latest version");
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
-                string json = await Task.Run(() => Net.GetString(Manifest));
+                string json = await Task.Run(() => Net.GetString(Environment.GetEnvironmentVariable("MELTALIO_MANIFEST") ?? Manifest));
                 Latest latest = serializer.Deserialize<Latest>(json);
 
                 // Hashes are compared in lowercase because Sha256 always returns lowercase; a
