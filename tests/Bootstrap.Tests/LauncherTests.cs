@@ -30,8 +30,8 @@ namespace Meltalio.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Base = "http://127.0.0.1:" + port + "/";
-            Sh("bash stubs/publish.sh " + Dir + " " + Base.TrimEnd('/') + " && mcs -out:" + Dir + "/unsigned.exe stubs/MeltalioApp/App.cs" +
+            Base = "http://127.0.0.1:" + port;
+            Sh("bash stubs/publish.sh " + Dir + " " + Base + " && mcs -out:" + Dir + "/unsigned.exe stubs/MeltalioApp/App.cs" +
                " && cd " + Dir + " && openssl req -x509 -newkey rsa:2048 -nodes -subj '/CN=sample softworks company'" +
                " -keyout other.key -out other.pem 2>/dev/null && cat cert.pem other.pem > ca.pem" +
                " && osslsigncode sign -certs other.pem -key other.key -in unsigned.exe -out other.exe");
@@ -44,8 +44,8 @@ namespace Meltalio.Tests
         /// <summary>Writes a manifest for a file in Dir and points the launcher at it.</summary>
         public void Manifest(string file, string sha256)
         {
-            File.WriteAllText(Path.Combine(Dir, "manifest.json"), "{\"url\": \"" + Base + file + "\", \"sha256\": \"" + sha256 + "\"}");
-            Environment.SetEnvironmentVariable("MELTALIO_MANIFEST", Base + "manifest.json");
+            File.WriteAllText(Path.Combine(Dir, "manifest.json"), "{\"url\": \"" + Base + "/" + file + "\", \"sha256\": \"" + sha256 + "\"}");
+            Environment.SetEnvironmentVariable("MELTALIO_MANIFEST", Base + "/manifest.json");
         }
 
         private static void Sh(string command)
@@ -65,6 +65,7 @@ namespace Meltalio.Tests
         public void Dispose()
         {
             server.Kill();
+            Directory.Delete(Dir, true);
         }
     }
 
@@ -158,11 +159,11 @@ namespace Meltalio.Tests
         public void DownloadChecksTheHash()
         {
             string dest = Program.AppPath;
-            Assert.Throws<InvalidDataException>(() => Net.Download(published.Base + "MeltalioApp.exe", dest, new string('0', 64), null));
+            Assert.Throws<InvalidDataException>(() => Net.Download(published.Base + "/MeltalioApp.exe", dest, new string('0', 64), null));
             Assert.False(File.Exists(dest) || File.Exists(dest + ".part"));
 
             long reached = 0;
-            Net.Download(published.Base + "MeltalioApp.exe", dest, Trust.Sha256(signed).ToUpperInvariant(), (done, total) => reached = done);
+            Net.Download(published.Base + "/MeltalioApp.exe", dest, Trust.Sha256(signed).ToUpperInvariant(), (done, total) => reached = done);
             Assert.Equal(File.ReadAllBytes(signed), File.ReadAllBytes(dest));
             Assert.Equal(new FileInfo(signed).Length, reached);
         }
